@@ -22,7 +22,7 @@ namespace Example
 
             clsLog4Net log = new clsLog4Net();
             log.LogInfo(message);
-            Console.WriteLine("clsLog4Net.LogInfo sent: " + message);
+            Console.WriteLine("clsLog4Net.LogInfo called with: " + message);
             Console.WriteLine("Logger.Log GUID: " + Logger.Log(message));
 
             clsTransactionLogger transactions = new clsTransactionLogger();

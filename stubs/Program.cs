@@ -16,7 +16,7 @@ namespace Stubs
     public static class Program
     {
         private static readonly object _recordLock = new object();
-        private static bool _started;
+        private static string _receivedLog;
 
         /// <summary>
         /// Starts the stand-ins. With arguments, runs them as a command and exits with its code;
@@ -46,12 +46,12 @@ namespace Stubs
         {
             lock (_recordLock)
             {
-                if (_started)
+                if (_receivedLog != null)
                     return;
                 SqlServer.Start(int.Parse(Setting("ConDB_APS_Port")), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Setting("ConDB_APS_Rows")));
                 EAILogService.Start(Setting("EAILogService_Address"));
                 CentralLoggingService.Start(Setting("CentralLoggingService_Prefix"));
-                _started = true;
+                _receivedLog = Setting("Received_Log");
             }
         }
 
@@ -64,7 +64,7 @@ namespace Stubs
             {
                 string text = DateTime.Now.ToString("s") + " [" + standIn + "] " + line;
                 Console.WriteLine(text);
-                File.AppendAllText(Setting("Received_Log"), text + Environment.NewLine);
+                File.AppendAllText(_receivedLog, text + Environment.NewLine);
             }
         }
 

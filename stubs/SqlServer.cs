@@ -170,7 +170,7 @@ namespace Stubs
             }
             catch (Exception ex)
             {
-                WriteError(w, ex is KeyNotFoundException ? 2812 : 50000, ex is KeyNotFoundException ? "Could not find stored procedure '" + name + "'." : ex.Message, name);
+                WriteError(w, 50000, ex.Message, name);
                 WriteDone(w, 0xFE, 0x02, 0);
             }
         }
@@ -191,7 +191,7 @@ namespace Stubs
                                       .Select(c => new object[] { c[2], c[3] }));
                     break;
                 case "eai_logtransactionrequest":
-                    record = AddTransaction(p, value("@request_Datetime") ?? DateTime.Now, value("@response"),
+                    record = AddTransaction(value, value("@request_Datetime") ?? DateTime.Now, value("@response"),
                         value("@response_Datetime") ?? (value("@response") == null ? null : (object)DateTime.Now));
                     WriteResult(w, new[] { TransactionLogColumns[0] }, new[] { typeof(long) }, new[] { new[] { record[0] } });
                     break;
@@ -203,7 +203,7 @@ namespace Stubs
                     }
                     break;
                 case "eai_logtransactionrequestresponse":
-                    record = AddTransaction(p, value("@requestdatetime"), value("@response"), DateTime.Now);
+                    record = AddTransaction(value, value("@requestdatetime"), value("@response"), DateTime.Now);
                     WriteResult(w, new[] { TransactionLogColumns[0] }, new[] { typeof(long) }, new[] { new[] { record[0] } });
                     break;
                 case "eai_gettransactionlog":
@@ -211,13 +211,12 @@ namespace Stubs
                         _transactionLog.Values.Where(t => t[0].Equals(Convert.ToInt64(value("@EAI_Transaction_Log_ID")))));
                     break;
                 default:
-                    throw new KeyNotFoundException();
+                    throw new InvalidOperationException("Could not find stored procedure '" + name + "'.");
             }
         }
 
-        private static object[] AddTransaction(Dictionary<string, object> p, object requestTime, object response, object responseTime)
+        private static object[] AddTransaction(Func<string, object> value, object requestTime, object response, object responseTime)
         {
-            Func<string, object> value = key => p.ContainsKey(key) ? p[key] : null;
             object[] record = { ++_lastTransactionLogId, value("@EAI_Transaction_Log_Parent_ID"), value("@EAI_Transaction_Type"), value("@Sender"),
                                 value("@EAI_Object_Type_ID"), value("@EAI_Object_ID"), value("@request"), response, requestTime, responseTime };
             _transactionLog.Add(_lastTransactionLogId, record);
