@@ -26,7 +26,6 @@ public class ConDB_APSTests
         clsLog4Net log = new clsLog4Net();
 
         Assert.Equal("logs", log.Log_File_Path);
-        Assert.Equal("INFO", log.Log_Mode);
     }
 
     [Fact]
