@@ -31,6 +31,8 @@ public class LoggerTests
         Assert.Equal(LoggingType.Information, entry.Type);
         Assert.Equal("Nightly import started", entry.Title);
         Assert.Equal("Nightly import started", entry.Message);
+        Assert.Equal("RENLETEC.Tests.dll", entry.AssemblyName);
+        Assert.Equal("", entry.AssemblyPublicKey);
         Assert.Equal(guid, Logger.LastGuid);
     }
 
@@ -54,12 +56,13 @@ public class LoggerTests
     public void LogEntityKeepsAssemblyRequestorAndGuid()
     {
         string guid = Guid.NewGuid().ToString();
-        LogPOCO logEntity = new LogPOCO { Type = LoggingType.Information, Title = "Billing", Message = "Invoice sent", Assembly = typeof(LoggerTests).Assembly, Requestor = "billing-job", LocatorGUID = guid };
+        LogPOCO logEntity = new LogPOCO { Type = LoggingType.Information, Title = "Billing", Message = "Invoice sent", Assembly = typeof(Assert).Assembly, Requestor = "billing-job", LocatorGUID = guid };
 
         Assert.Equal(guid, Logger.Log(logEntity));
 
         LogPOCO entry = Received(guid);
-        Assert.Equal("RENLETEC.Tests.dll", entry.AssemblyName);
+        Assert.Equal("xunit.assert.dll", entry.AssemblyName);
+        Assert.StartsWith("0024000004800000", entry.AssemblyPublicKey);
         Assert.Equal("billing-job", entry.Requestor);
         Assert.Equal(guid, Logger.LastGuid);
     }

@@ -303,7 +303,7 @@ namespace RENLETEC.Logging.Client
         {
             this._assemblyFullName = assembly.GetName().ToString();
             this._assemblyName = assembly.ManifestModule.Name;
-            this._assemblyPublicKey = assembly.GetName().GetPublicKey().ToString();
+            this._assemblyPublicKey = BitConverter.ToString(assembly.GetName().GetPublicKey()).Replace("-", "");
             this._assemblyVersion = assembly.GetName().Version.ToString();
             this._source = assembly.ManifestModule.Name;
         }
@@ -316,7 +316,7 @@ namespace RENLETEC.Logging.Client
         {
             this._assemblyFullName = frame.GetMethod().DeclaringType.Assembly.GetName().ToString();
             this._assemblyName = frame.GetMethod().DeclaringType.Assembly.ManifestModule.Name;
-            this._assemblyPublicKey = frame.GetMethod().DeclaringType.Assembly.GetName().GetPublicKey().ToString();
+            this._assemblyPublicKey = BitConverter.ToString(frame.GetMethod().DeclaringType.Assembly.GetName().GetPublicKey()).Replace("-", "");
             this._assemblyVersion = frame.GetMethod().DeclaringType.Assembly.GetName().Version.ToString();
             this._source = frame.GetMethod().DeclaringType.Assembly.ManifestModule.Name;
         }
