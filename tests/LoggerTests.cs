@@ -2,7 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Web;
+using System.Web.Hosting;
 using RENLETEC.Logging.Client;
 using Stubs;
 using Xunit;
@@ -118,10 +120,33 @@ public class LoggerTests
         });
     }
 
-    [Fact]
-    public void VerboseWebExceptionSendsTheRequestDetails()
+    private class PostRequest : SimpleWorkerRequest
     {
-        HttpContext.Current = new HttpContext(new HttpRequest("orders.aspx", "http://shop.example/orders.aspx", "id=7"), new HttpResponse(TextWriter.Null));
+        private readonly byte[] _body = Encoding.ASCII.GetBytes("user=ann&password=s3cret");
+
+        public PostRequest() : base("/", AppDomain.CurrentDomain.BaseDirectory, "orders.aspx", "id=7", TextWriter.Null) { }
+
+        public override string GetHttpVerbName() { return "POST"; }
+        public override byte[] GetPreloadedEntityBody() { return _body; }
+        public override bool IsEntireEntityBodyIsPreloaded() { return true; }
+
+        public override string GetKnownRequestHeader(int index)
+        {
+            switch (index)
+            {
+                case HeaderContentType: return "application/x-www-form-urlencoded";
+                case HeaderContentLength: return _body.Length.ToString();
+                case HeaderCookie: return "ASP.NET_SessionId=abc123";
+                case HeaderAuthorization: return "Basic YW5uOnMzY3JldA==";
+            }
+            return null;
+        }
+    }
+
+    [Fact]
+    public void VerboseWebExceptionSendsTheRequestDetailsButNoSecrets()
+    {
+        HttpContext.Current = new HttpContext(new PostRequest());
         try
         {
             StandIns.WithSetting("Verbose_WebException", "true", () =>
@@ -129,9 +154,16 @@ public class LoggerTests
                 LogPOCO entry = Received(Logger.Log("Web failure"));
 
                 Assert.True(entry.HasWebException);
-                Assert.Equal("http://shop.example/orders.aspx", entry.RequestURL);
+                Assert.Equal("http://127.0.0.1/orders.aspx?id=7", entry.RequestURL);
                 Assert.Contains("id: 7", entry.RequestQueryString);
                 Assert.Equal(Environment.MachineName, entry.MachineName);
+                Assert.Contains("password: ", entry.RequestFormKeys);
+                Assert.Contains("Content-Type: application/x-www-form-urlencoded", entry.RequestHeaderKeys);
+                Assert.Contains("REQUEST_METHOD: POST", entry.RequestServerVariableKeys);
+                foreach (string secret in new[] { "s3cret", "abc123", "YW5uOnMzY3JldA" })
+                {
+                    Assert.DoesNotContain(secret, entry.RequestFormKeys + entry.RequestHeaderKeys + entry.RequestServerVariableKeys);
+                }
             });
         }
         finally

@@ -125,7 +125,7 @@ namespace RENLETEC.Logging.Client
                             logEntity.HTTPUserAgent = context.Request.UserAgent;
                             logEntity.Browser = context.Request.Browser.Browser;
                             logEntity.RequestHeaderKeys = ProcessKeys(context.Request.Headers).ToString();
-                            logEntity.RequestFormKeys = ProcessKeys(context.Request.Form).ToString();
+                            logEntity.RequestFormKeys = ProcessKeys(context.Request.Form, true).ToString();
                             logEntity.RequestQueryString = ProcessKeys(context.Request.QueryString).ToString();
                             logEntity.RequestServerVariableKeys = ProcessKeys(context.Request.ServerVariables).ToString();
                             logEntity.RequestURLReferer = context.Request.UrlReferrer == null ? string.Empty : context.Request.UrlReferrer.ToString();
@@ -408,14 +408,15 @@ namespace RENLETEC.Logging.Client
         /// Does processing of Http Header/Form/Querystring/Servervariables keys/values
         /// </summary>
         /// <param name="col">Name Value Collection from Http Context</param>
+        /// <param name="hideValues">True to hide every value; the values of SECRET_KEYS are always hidden</param>
         /// <returns>Formated string with Key/Value Pairs inside</returns>
-        private static System.Text.StringBuilder ProcessKeys(NameValueCollection col)
+        private static System.Text.StringBuilder ProcessKeys(NameValueCollection col, bool hideValues = false)
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             for (int i = 0; i < col.Count; i++)
             {
                 if (!string.IsNullOrEmpty(col.Get(i)))
-                    sb.Append(col.GetKey(i) + ": " + col.Get(i) + System.Environment.NewLine);
+                    sb.Append(col.GetKey(i) + ": " + (hideValues || SECRET_KEYS.Contains(col.GetKey(i), StringComparer.OrdinalIgnoreCase) ? HIDDEN_VALUE : col.Get(i)) + System.Environment.NewLine);
 
             }
             return sb;
@@ -477,6 +478,8 @@ namespace RENLETEC.Logging.Client
         private const string INSTRUMENTATION_KEY = "WCFLoggingService_Instrumentation_IsEnabled";
         private const string LOGGINGSERVICE_URL = "WCFLoggingService_URL";
         private const string VERBOSE_WEBEXCEPTION = "Verbose_WebException";
+        private const string HIDDEN_VALUE = "(hidden)";
+        private static readonly string[] SECRET_KEYS = { "Authorization", "Cookie", "HTTP_AUTHORIZATION", "HTTP_COOKIE", "AUTH_PASSWORD", "ALL_HTTP", "ALL_RAW" };
         #endregion
         #endregion
 
