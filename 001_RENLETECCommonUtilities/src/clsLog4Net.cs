@@ -353,15 +353,15 @@ namespace RENLETEC.CommonUtilities
         {
             // These static helpers skip mode filtering and the configuration lookup. They always
             // pass the local host name as the caller.
-            return Logger.Log(LoggingType.Error, 3, logTitle, ex.Message, "", ex, System.Net.Dns.GetHostName(), DateTime.MinValue, DateTime.MinValue);
+            return Logger.Log(LoggingType.Error, 4, logTitle, ex.Message, "", ex, System.Net.Dns.GetHostName(), DateTime.MinValue, DateTime.MinValue);
         }
         public static string LogErrorToRENLETECLoggingSvc(Exception ex, string logTitle, string customMessage)
         {
-            return Logger.Log(LoggingType.Error, 3, logTitle, customMessage, "", ex, System.Net.Dns.GetHostName(), DateTime.MinValue, DateTime.MinValue);
+            return Logger.Log(LoggingType.Error, 4, logTitle, customMessage, "", ex, System.Net.Dns.GetHostName(), DateTime.MinValue, DateTime.MinValue);
         }
         public static string LogInfoToRENLETECLoggingSvc(string logTitle, string messageInfo)
         {
-            return Logger.Log(LoggingType.Information, 4, logTitle, messageInfo, "", null, System.Net.Dns.GetHostName(), DateTime.MinValue, DateTime.MinValue);
+            return Logger.Log(LoggingType.Information, 3, logTitle, messageInfo, "", null, System.Net.Dns.GetHostName(), DateTime.MinValue, DateTime.MinValue);
         }
     }
 }
