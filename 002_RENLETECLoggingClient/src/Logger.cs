@@ -12,6 +12,7 @@ namespace RENLETEC.Logging.Client
     /// </summary>
     public static class Logger
     {
+        [ThreadStatic]
         public static string LastGuid = string.Empty;
         
         #region Public methods
@@ -283,7 +284,7 @@ namespace RENLETEC.Logging.Client
                 }
                 else
                 {
-                    var hostAdresses = System.Net.Dns.GetHostAddresses(System.Net.Dns.GetHostName());
+                    var hostAdresses = HttpContext.Current != null ? new System.Net.IPAddress[0] : System.Net.Dns.GetHostAddresses(System.Net.Dns.GetHostName());
                     foreach (var hostAddresse in hostAdresses)
                     {
                         if (hostAddresse.AddressFamily.ToString() == "InterNetwork")
