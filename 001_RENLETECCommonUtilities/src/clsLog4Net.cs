@@ -70,7 +70,7 @@ namespace RENLETEC.CommonUtilities
             {
 
                 cmd.CommandType = CommandType.StoredProcedure;
-                cmd.CommandText = string.Format("usp_EAI_Select_RunRecords_For_QProcessing");
+                cmd.CommandText = "usp_EAI_Select_RunRecords_For_QProcessing";
                 cmd.Parameters.AddWithValue("@sender", sender);
                 cmd.Parameters.AddWithValue("@Process_Type", processtype);
 
@@ -144,12 +144,10 @@ namespace RENLETEC.CommonUtilities
         private void LogIntoDb(String Message, String mode)
         {
             //log into db
-            dynamic oConnectionString = ConfigurationManager.ConnectionStrings["ConDB_APS"].ConnectionString;
+            string oConnectionString = ConfigurationManager.ConnectionStrings["ConDB_APS"].ConnectionString;
             // String.Replace returns a new string and the result is not kept, so Message goes on
             // unchanged. It is passed as a parameter anyway.
             Message.Replace("'", "''");
-            
-            int rowsaffected = 0;
             
             var sqlQuery = @"usp_EAI_Logger @logger, @mode, @message";
             SqlConnection sqlCon = null;
@@ -163,9 +161,9 @@ namespace RENLETEC.CommonUtilities
                 command.Parameters.AddWithValue("@logger", this.logger ?? string.Empty);
                 command.Parameters.AddWithValue("@mode", mode ?? string.Empty);
                 command.Parameters.AddWithValue("@message", Message);
-                rowsaffected = command.ExecuteNonQuery();  
+                command.ExecuteNonQuery();
             }
-            catch (Exception ex)
+            catch (Exception)
             {   
                 // cleanup code
                 if (sqlCon != null)

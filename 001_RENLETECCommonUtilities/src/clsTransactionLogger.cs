@@ -151,7 +151,7 @@ namespace RENLETEC.CommonUtilities
             using (SqlCommand cmd = new SqlCommand())
             {
                 cmd.CommandType = CommandType.StoredProcedure;
-                cmd.CommandText = string.Format("EAI_logTransactionRequest");
+                cmd.CommandText = "EAI_logTransactionRequest";
                 cmd.Parameters.AddWithValue("@EAI_Transaction_Log_Parent_ID", ParentRequestID);
                 cmd.Parameters.AddWithValue("@EAI_Transaction_Type", TransactionType);
                 cmd.Parameters.AddWithValue("@Sender", Sender);
@@ -180,7 +180,7 @@ namespace RENLETEC.CommonUtilities
             using (SqlCommand cmd = new SqlCommand())
             {
                 cmd.CommandType = CommandType.StoredProcedure;
-                cmd.CommandText = string.Format("EAI_logTransactionResponse");
+                cmd.CommandText = "EAI_logTransactionResponse";
                 cmd.Parameters.AddWithValue("@EAI_Transaction_Log_ID", RequestID);
                 // A null response is passed through as it is, not omitted as it is in
                 // logRequestToDB.
@@ -203,7 +203,7 @@ namespace RENLETEC.CommonUtilities
             using (SqlCommand cmd = new SqlCommand())
             {
                 cmd.CommandType = CommandType.StoredProcedure;
-                cmd.CommandText = string.Format("EAI_logTransactionRequestResponse");
+                cmd.CommandText = "EAI_logTransactionRequestResponse";
                 cmd.Parameters.AddWithValue("@EAI_Transaction_Log_Parent_ID", ParentRequestID);
                 cmd.Parameters.AddWithValue("@EAI_Transaction_Type", TransactionType);
                 cmd.Parameters.AddWithValue("@Sender", Sender);
@@ -229,7 +229,7 @@ namespace RENLETEC.CommonUtilities
             {
 
                 cmd.CommandType = CommandType.StoredProcedure;
-                cmd.CommandText = string.Format("EAI_GetTransactionLog");
+                cmd.CommandText = "EAI_GetTransactionLog";
                 cmd.Parameters.AddWithValue("@EAI_Transaction_Log_ID", TransactionLogID);
 
                 using (DBProvider obj = new DBProvider("ConDB_APS"))
