@@ -333,19 +333,19 @@ namespace RENLETEC.CommonUtilities
             // Anything that is not exactly "INFO" or "DEBUG" is treated as an error with level 4.
             // This comparison is case-sensitive, unlike the mode checks in the public methods.
             LoggingType loggingtype = LoggingType.Error;
-            short intLoggingType = 4;
+            short eventId = 4;
             if (mode == "INFO")
             {
                 loggingtype = LoggingType.Information;
-                intLoggingType = 3;
+                eventId = 3;
             }
             else if (mode == "DEBUG")
             {
                 loggingtype = LoggingType.Information;
-                intLoggingType = 2;
+                eventId = 2;
             }
 
-            Logger.Log(loggingtype, intLoggingType, logTitle, message, "", null, callerIP, DateTime.MinValue, DateTime.MinValue);
+            Logger.Log(loggingtype, eventId, logTitle, message, "", null, callerIP, DateTime.MinValue, DateTime.MinValue);
         }
         public static string LogErrorToRENLETECLoggingSvc(Exception ex, string logTitle)
         {
