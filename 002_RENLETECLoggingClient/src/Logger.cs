@@ -179,7 +179,7 @@ namespace RENLETEC.Logging.Client
                 }
 
                 proxy.Post(logEntity);
-                return logEntity.LocatorGUID.ToString();
+                return logEntity.LocatorGUID;
                 #endregion
             }
             catch (Exception ex2)
@@ -284,12 +284,12 @@ namespace RENLETEC.Logging.Client
                 }
                 else
                 {
-                    var hostAdresses = HttpContext.Current != null ? new System.Net.IPAddress[0] : System.Net.Dns.GetHostAddresses(System.Net.Dns.GetHostName());
-                    foreach (var hostAddresse in hostAdresses)
+                    var hostAddresses = HttpContext.Current != null ? new System.Net.IPAddress[0] : System.Net.Dns.GetHostAddresses(System.Net.Dns.GetHostName());
+                    foreach (var hostAddress in hostAddresses)
                     {
-                        if (hostAddresse.AddressFamily.ToString() == "InterNetwork")
+                        if (hostAddress.AddressFamily.ToString() == "InterNetwork")
                         {
-                            result = hostAddresse.ToString();
+                            result = hostAddress.ToString();
                             break;
                         }
                     }
